@@ -184,9 +184,9 @@ namespace DBUpd
             try
             {
                 // Line feeds become CRLF first so the pattern can find a GO at the start of a
-                // line, in any letter case. For example "A\nGO\nB" becomes "A\r\nGO\r\nB" and
-                // splits into "A" and "\r\nB".
-                string[] strs = System.Text.RegularExpressions.Regex.Split(sql.Trim().Replace("\n", "\r\n"), @"\r\n\s*go", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // line, in any letter case, as a whole word (a column such as goods_no is no GO).
+                // For example "A\nGO\nB" becomes "A\r\nGO\r\nB" and splits into "A" and "\r\nB".
+                string[] strs = System.Text.RegularExpressions.Regex.Split(sql.Trim().Replace("\n", "\r\n"), @"\r\n\s*go\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 foreach (string str in strs)
                 {
                     // Batches that are one character or less after trimming are skipped, so the
