@@ -88,7 +88,8 @@ namespace System.Data.OleDb
 
         public OleDbDataReader ExecuteReader(CommandBehavior behavior)
         {
-            return new OleDbDataReader(Sqlite().ExecuteReader(behavior));
+            var command = Sqlite();
+            return new OleDbDataReader(command, command.ExecuteReader(behavior));
         }
 
         public void Dispose() { }
@@ -133,7 +134,8 @@ namespace System.Data.OleDb
                 connection.Open();
             try
             {
-                using (var reader = SelectCommand.Sqlite().ExecuteReader())
+                using (var command = SelectCommand.Sqlite())
+                using (var reader = command.ExecuteReader())
                     dataTable.Load(reader);
             }
             finally
@@ -147,17 +149,26 @@ namespace System.Data.OleDb
         public void Dispose() => SelectCommand.Connection.Dispose();
     }
 
+    // SQLite keeps a closed connection's file open until its commands are disposed, so the reader
+    // disposes the command that it came from.
     public class OleDbDataReader : IDisposable
     {
+        readonly SqliteCommand command;
         readonly SqliteDataReader reader;
 
-        internal OleDbDataReader(SqliteDataReader reader)
+        internal OleDbDataReader(SqliteCommand command, SqliteDataReader reader)
         {
+            this.command = command;
             this.reader = reader;
         }
 
         public bool Read() => reader.Read();
         public object this[string name] => reader[name];
-        public void Dispose() => reader.Dispose();
+
+        public void Dispose()
+        {
+            reader.Dispose();
+            command.Dispose();
+        }
     }
 }
