@@ -49,7 +49,7 @@ namespace SqlServerStandIn
         static void Serve(TcpClient client, string folder)
         {
             SqliteConnection db = null;
-            using (client)
+            try
             {
                 var stream = client.GetStream();
                 byte type;
@@ -66,7 +66,6 @@ namespace SqlServerStandIn
                         else if (type == 0x10)
                         {
                             string name = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), 2 * BitConverter.ToUInt16(message, 70));
-                            db?.Dispose();
                             db = new SqliteConnection("Data Source=" + Path.Combine(folder, (name == "" ? "master" : name) + ".db"));
                             db.Open();
                             Login(reply, name);
@@ -85,7 +84,12 @@ namespace SqlServerStandIn
                     Send(stream, ((MemoryStream)reply.BaseStream).ToArray());
                 }
             }
+            catch (IOException)
+            {
+                // The client has gone.
+            }
             db?.Dispose();
+            client.Close();
         }
 
         /// <summary>Reads one message, which may span packets; null when the client has gone.</summary>
@@ -93,19 +97,14 @@ namespace SqlServerStandIn
         {
             var message = new MemoryStream();
             var header = new byte[8];
+            type = 0;
             do
             {
                 if (!ReadAll(stream, header))
-                {
-                    type = 0;
                     return null;
-                }
                 var body = new byte[(header[2] << 8 | header[3]) - 8];
                 if (!ReadAll(stream, body))
-                {
-                    type = 0;
                     return null;
-                }
                 message.Write(body, 0, body.Length);
                 type = header[0];
             } while ((header[1] & 1) == 0);
@@ -114,17 +113,10 @@ namespace SqlServerStandIn
 
         static bool ReadAll(Stream stream, byte[] buffer)
         {
-            try
-            {
-                for (int done = 0, read; done < buffer.Length; done += read)
-                    if ((read = stream.Read(buffer, done, buffer.Length - done)) == 0)
-                        return false;
-                return true;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
+            for (int done = 0, read; done < buffer.Length; done += read)
+                if ((read = stream.Read(buffer, done, buffer.Length - done)) == 0)
+                    return false;
+            return true;
         }
 
         /// <summary>Sends a reply in packets of at most 4096 bytes, the last one marked.</summary>
