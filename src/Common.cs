@@ -402,7 +402,10 @@ namespace DBUpd
                     conn.Open();
                 }
 
-                adapter.Fill(dtb);
+                // The adapter fills through this connection, which is closed when the fill ends.
+                adapter.SelectCommand.Connection = conn;
+                using (conn)
+                    adapter.Fill(dtb);
             }
             return dtb;
         }
@@ -420,7 +423,16 @@ namespace DBUpd
 
                 // CloseConnection ties the connection to the reader. The caller must dispose the
                 // reader to close the connection, because disposing the command does not close it.
-                return comm.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+                try
+                {
+                    return comm.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+                }
+                catch
+                {
+                    // No reader holds the connection, so it is closed here.
+                    conn.Close();
+                    throw;
+                }
             }
         }
 
@@ -436,9 +448,9 @@ namespace DBUpd
             DataTable dtb = new DataTable();
             using (OleDbDataAdapter adapter = new OleDbDataAdapter(cmdText, connStr))
             {
-                OleDbCommand comm = new OleDbCommand();
+                OleDbCommand comm = adapter.SelectCommand;
 
-                comm.CommandType = CommandType.StoredProcedure;
+                comm.CommandType = type;
 
                 if (param != null && param.Length > 0)
                     adapter.SelectCommand.Parameters.AddRange(param);
@@ -488,10 +500,16 @@ namespace DBUpd
             string l = "";
             // Only sqltype "SQL" produces a string. Any other type gives an empty string. For
             // example, addr "srv", basename "db", username "u" and pwd "p" give "data
-            // source=srv;initial catalog=db;user id=u;pwd=p".
+            // source=srv;initial catalog=db;user id=u;pwd=p". The builder quotes a value that
+            // holds a separator such as ';', so a password "a;b" stays one value.
             if(sqltype== "SQL")
             {
-                l = "data source=" + addr + ";initial catalog=" + basename + ";user id=" + username + ";pwd=" + pwd + "";
+                var builder = new System.Data.Common.DbConnectionStringBuilder();
+                builder["data source"] = addr;
+                builder["initial catalog"] = basename;
+                builder["user id"] = username;
+                builder["pwd"] = pwd;
+                l = builder.ConnectionString;
             }
             return l;
         }   

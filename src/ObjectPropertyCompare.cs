@@ -46,8 +46,11 @@ namespace DBUpd
             object yValue = y.GetType().GetProperty(property.Name).GetValue(y, null);
             int result;
 
+            // A null value sorts before any other value, and two nulls are equal.
+            if (xValue == null || yValue == null)
+                result = xValue == null ? (yValue == null ? 0 : -1) : 1;
             //如果属性值的类型是实现了IComparable接口的。
-            if (xValue is IComparable)
+            else if (xValue is IComparable)
             {
                 // IComparable values compare by their own type, so the ints 2 and 10 sort as 2
                 // then 10. The string fallback below would put "10" before "2".

@@ -40,6 +40,7 @@ public class AccessTests
         AccessHelper.AddClient(2, "乙", "srv", "u", "p", "db2");
         var clients = AccessHelper.Adapter("select * from t_Client order by 顺序");
         Assert.Equal(new[] { "甲", "乙" }, clients.Rows.Cast<DataRow>().Select(row => row["客户名称"]));
+        Assert.False(IsOpen("UserInfo.mdb"));
         Assert.Equal("data source=srv;initial catalog=db2;user id=u;pwd=p", new conninfo(clients.DefaultView[1]).getconnstr());
 
         AccessHelper.DelClient("甲");
@@ -54,9 +55,11 @@ public class AccessTests
             new OleDbParameter("@顺序", 1), new OleDbParameter("@客户名称", "甲"), new OleDbParameter("@库名", "wms")));
         AccessHelper.ExecuteNonQuery("insert into t_Client (顺序, 客户名称) values (?, ?)", new OleDbParameter("@顺序", 2), new OleDbParameter("@客户名称", "乙"));
         Assert.Equal(2, Convert.ToInt32(AccessHelper.ExecuteScalar("select count(*) from t_Client where 顺序 >= ?", new OleDbParameter("@顺序", 1))));
-        var found = AccessHelper.GetPro("select 客户名称 from t_Client where 顺序 = ? and 客户名称 <> ?", CommandType.StoredProcedure,
+        var found = AccessHelper.GetPro("select 客户名称 from t_Client where 顺序 = ? and 客户名称 <> ?", CommandType.Text,
             new OleDbParameter("@顺序", 2), new OleDbParameter("@客户名称", "甲"));
         Assert.Equal("乙", found.Rows.Cast<DataRow>().Single()[0]);
+        AccessHelper.ExecuteNonQuery("create view q_second as select 客户名称 from t_Client where 顺序 = 2");
+        Assert.Equal("乙", AccessHelper.GetPro("q_second", CommandType.StoredProcedure).Rows.Cast<DataRow>().Single()[0]);
 
         using (var reader = AccessHelper.ExectueReader("select 库名 from t_Client where 客户名称 = ?", new OleDbParameter("@客户名称", "甲")))
         {

@@ -29,6 +29,7 @@ public class RowTests
     class GridRow
     {
         public int 顺序 { get; set; }
+        public string 客户名称 { get; set; }
     }
 
     [Fact]
@@ -40,5 +41,9 @@ public class RowTests
         Assert.Equal(new[] { 2, 7, 10 }, rows.Select(row => row.顺序));
         rows.Sort(new ObjectPropertyCompare<GridRow>(property, ListSortDirection.Descending));
         Assert.Equal(new[] { 10, 7, 2 }, rows.Select(row => row.顺序));
+
+        var named = new[] { "b", null, "a" }.Select(name => new GridRow { 客户名称 = name }).ToList();
+        named.Sort(new ObjectPropertyCompare<GridRow>(TypeDescriptor.GetProperties(typeof(GridRow))["客户名称"], ListSortDirection.Ascending));
+        Assert.Equal(new[] { null, "a", "b" }, named.Select(row => row.客户名称));
     }
 }

@@ -66,9 +66,11 @@ namespace System.Data.OleDb
         }
 
         // OLE DB binds ? placeholders by position, so the values go to SQLite without their names.
+        // A stored procedure is an Access saved query, which is a SQLite view of that name here.
         internal SqliteCommand Sqlite()
         {
-            var command = new SqliteCommand(CommandText, Connection.Sqlite);
+            var text = CommandType == CommandType.StoredProcedure ? "select * from [" + CommandText + "]" : CommandText;
+            var command = new SqliteCommand(text, Connection.Sqlite);
             foreach (var parameter in Parameters)
                 command.Parameters.Add(new SqliteParameter { Value = parameter.Value });
             return command;
