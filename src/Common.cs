@@ -56,34 +56,34 @@ namespace DBUpd
         public static string connect()
         {
             // Holds either a multi-line status summary or, on failure, the exception message.
-            string l = "";
+            string result = "";
             try
             {
                 // Built from the current str_con, so SetConnStr has to run before this for the
                 // chosen client to be used.
                 con = new SqlConnection(str_con);
                 con.Open();
-                string s = con.State.ToString();
-                string v = con.ServerVersion;
-                string s1 = con.Database;
-                string d = con.DataSource;
-                string i = con.ConnectionTimeout.ToString();
-                string s2 = con.PacketSize.ToString();
-                string i2 = con.WorkstationId;
-                l =
-                    "连接状态: " + s +
-                    "\nsql server 实例名：" + d +
-                    "\n数据库：" + s1 +
-                    "\nsql server 版本：" + v +
-                    "\n数据库客户端id：" + i2 +
-                    "\n等待时间：" + i +
-                    "\n数据包大小：" + s2;
+                string state = con.State.ToString();
+                string version = con.ServerVersion;
+                string database = con.Database;
+                string dataSource = con.DataSource;
+                string timeout = con.ConnectionTimeout.ToString();
+                string packetSize = con.PacketSize.ToString();
+                string workstationId = con.WorkstationId;
+                result =
+                    "连接状态: " + state +
+                    "\nsql server 实例名：" + dataSource +
+                    "\n数据库：" + database +
+                    "\nsql server 版本：" + version +
+                    "\n数据库客户端id：" + workstationId +
+                    "\n等待时间：" + timeout +
+                    "\n数据包大小：" + packetSize;
             }
             catch (System.Exception err)
             {
-                l = err.Message;
+                result = err.Message;
             }
-            return l;
+            return result;
         }
 
         /// <summary>
