@@ -497,7 +497,7 @@ namespace DBUpd
 
         public string getconnstr()
         {
-            string l = "";
+            string result = "";
             // Only sqltype "SQL" produces a string. Any other type gives an empty string. For
             // example, addr "srv", basename "db", username "u" and pwd "p" give "data
             // source=srv;initial catalog=db;user id=u;pwd=p". The builder quotes a value that
@@ -509,9 +509,9 @@ namespace DBUpd
                 builder["initial catalog"] = basename;
                 builder["user id"] = username;
                 builder["pwd"] = pwd;
-                l = builder.ConnectionString;
+                result = builder.ConnectionString;
             }
-            return l;
+            return result;
         }   
         public void conn()
         {
@@ -640,13 +640,12 @@ namespace DBUpd
         /// </summary>
         public static List<ListUpdateItem> getList(List<t_sql_wms_md> list)
         {
-            List<ListUpdateItem> l = new List<ListUpdateItem>();
+            List<ListUpdateItem> result = new List<ListUpdateItem>();
             foreach (var item in list)
             {
-                ListUpdateItem l1 = new ListUpdateItem(item);
-                l.Add(l1);
+                result.Add(new ListUpdateItem(item));
             }
-            return l;
+            return result;
         }
 
         public t_sql_wms_md()
@@ -662,14 +661,14 @@ namespace DBUpd
         }
         public bool cansave()
         {
-            bool l = false;
+            bool result = false;
             // Both key parts must be positive, so the zeros left by the parameterless constructor
             // are rejected.
             if(版本号>0 && 顺序 > 0)
             {
-                l = true;
+                result = true;
             }           
-            return l;
+            return result;
         }
     }
     public class ListUpdateItem
