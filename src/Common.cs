@@ -281,7 +281,7 @@ namespace DBUpd
                 using (OleDbCommand comm = new OleDbCommand(sql, conn))
                 {
                     // A null name is sent as an empty string.
-                    comm.Parameters.AddWithValue("@客户名称", (object)客户名称 ?? "");
+                    comm.Parameters.AddWithValue("@客户名称", 客户名称 ?? "");
 
                     if (conn.State == System.Data.ConnectionState.Closed)
                         conn.Open();
@@ -315,11 +315,11 @@ namespace DBUpd
                     // The order in which parameters are added must match the order of the ?
                     // placeholders.
                     comm.Parameters.AddWithValue("@顺序", 顺序);
-                    comm.Parameters.AddWithValue("@客户名称", (object)客户名称 ?? "");
-                    comm.Parameters.AddWithValue("@SQL地址", (object)SQL地址 ?? "");
-                    comm.Parameters.AddWithValue("@SQL用户名", (object)SQL用户名 ?? "");
-                    comm.Parameters.AddWithValue("@SQL密码", (object)SQL密码 ?? "");
-                    comm.Parameters.AddWithValue("@库名", (object)库名 ?? "");
+                    comm.Parameters.AddWithValue("@客户名称", 客户名称 ?? "");
+                    comm.Parameters.AddWithValue("@SQL地址", SQL地址 ?? "");
+                    comm.Parameters.AddWithValue("@SQL用户名", SQL用户名 ?? "");
+                    comm.Parameters.AddWithValue("@SQL密码", SQL密码 ?? "");
+                    comm.Parameters.AddWithValue("@库名", 库名 ?? "");
 
                     if (conn.State == System.Data.ConnectionState.Closed)
                         conn.Open();
