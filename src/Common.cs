@@ -650,7 +650,6 @@ namespace DBUpd
 
         public t_sql_wms_md()
         {
-            ;
         }
         public t_sql_wms_md(int 版本号, int 顺序, string 执行, string 说明)
         {
@@ -677,7 +676,6 @@ namespace DBUpd
         public int 顺序 { get; set; }
         public ListUpdateItem()
         {
-            ;
         }
         public ListUpdateItem(t_sql_wms_md item)
         {
