@@ -74,10 +74,10 @@ namespace DBUpd
                 return result * -1;
         }
 
-        public bool Equals(T xWord, T yWord)
+        public bool Equals(T x, T y)
         {
-            //如果xWord或yWord对象是相同的，则返回true。
-            return xWord.Equals(yWord);
+            //如果x或y对象是相同的，则返回true。
+            return x.Equals(y);
         }
 
         //返回那个HashCodeProvider。
